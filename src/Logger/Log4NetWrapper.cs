@@ -14,8 +14,7 @@ namespace Sap.Plc.Common.Utilities.Logger
     {
         private readonly ILog logger;
         /// <summary>
-        /// Trimming stops once the count is no more than this, and the new entry is added
-        /// afterwards, so the queue can hold up to 501 entries.
+        /// Trimming leaves room for the new entry, so the queue holds at most this many entries.
         /// </summary>
         private const int HistoryMaxSize = 500;
 
@@ -130,7 +129,7 @@ namespace Sap.Plc.Common.Utilities.Logger
             lock (lockObject)
             {
                 // remove items until they are enough space for the new entry
-                while (InfoHistory.Count > HistoryMaxSize)
+                while (InfoHistory.Count >= HistoryMaxSize)
                 {
                     InfoHistory.TryDequeue(out var _);
                 }
