@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Security;
 
@@ -24,9 +25,9 @@ namespace Sap.Plc.Common.Utilities.RegistryAccess
         public const string KeyCommand = "command";
 
         /// <summary>
-        /// Null as value name addresses the unnamed default value of a key.
+        /// The empty value name addresses the unnamed default value of a key.
         /// </summary>
-        public const string DefaultValueName = null;
+        public const string DefaultValueName = "";
         public const string ValueNameUrlProtocol = "URL Protocol";
 
         private static readonly ILogger Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
@@ -40,10 +41,10 @@ namespace Sap.Plc.Common.Utilities.RegistryAccess
         {
             try
             {
-                // Path.Combine joins the root name and sub keys with backslashes, e.g.
+                // The root name and sub keys are joined with backslashes, e.g.
                 // HKEY_CURRENT_USER\\SOFTWARE\\Classes\\plc; Registry.SetValue creates missing
                 // keys.
-                Registry.SetValue(Path.Combine(baseKeyName, Path.Combine(subKeys)), valueName, value);
+                Registry.SetValue(string.Join("\\", new[] { baseKeyName }.Concat(subKeys)), valueName, value);
             }
             catch (Exception ex) when (ex is ArgumentNullException || ex is ArgumentException ||
                                        ex is UnauthorizedAccessException || ex is SecurityException)
@@ -64,7 +65,7 @@ namespace Sap.Plc.Common.Utilities.RegistryAccess
         {
             try
             {
-                var result = Registry.GetValue(Path.Combine(baseKeyName, Path.Combine(subKeys)), valueName, null);
+                var result = Registry.GetValue(string.Join("\\", new[] { baseKeyName }.Concat(subKeys)), valueName, null);
                 // A missing key or value gives null, and a value of another type also fails this
                 // check; both return false with default(T).
                 if (!(result is T))

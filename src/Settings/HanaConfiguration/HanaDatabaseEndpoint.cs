@@ -94,9 +94,8 @@ namespace Sap.Plc.Common.Utilities.Settings.HanaConfiguration
 
         private bool IsPortValid()
         {
-            // Both limits are exclusive: 2 to 65534 pass, so 1 and 65535 are rejected although the
-            // message names them.
-            if (this.Port > 1 && this.Port < MaxPortValue)
+            // Both limits are inclusive: 1 to 65535 pass, as the message says.
+            if (this.Port >= 1 && this.Port <= MaxPortValue)
             {
                 return true;
             }
