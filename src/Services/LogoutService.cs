@@ -54,9 +54,7 @@ namespace Sap.Plc.Common.Utilities.Services
             Log.Debug("Logout user and delete session information.");
 
             LogoutProxy logoutProxy = new LogoutProxy();
-            // The client is created with the session argument as passed, not with the default
-            // session chosen above, so a call without a session hands null to the factory.
-            IAuthenticatingClient client = authenticationClientFactoryProvider.CreateClient(logoutProxy, session);
+            IAuthenticatingClient client = authenticationClientFactoryProvider.CreateClient(logoutProxy, sessionToUse);
             LogoutWindow window = appLifecycle.CreateHiddenWindow<LogoutWindow>(logoutProxy);
 
             // The hidden window is closed even when the logout call throws, so a failed logout

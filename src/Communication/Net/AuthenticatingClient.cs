@@ -129,9 +129,7 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
                     }
                     else
                     {
-                        // This logs the first response's status, not the status reached after
-                        // following redirects.
-                        Log.Warn($"Logout user was not successful, response was {response.StatusCode}");
+                        Log.Warn($"Logout user was not successful, response was {statusCode}");
                     }
                 }
             }

@@ -58,6 +58,7 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
             catch (Exception ex)
             {
                 Log.Error("Failed to login via OAuth.", ex);
+                SetAllowAutoRedirect(false);
             }
 
             try
@@ -145,8 +146,8 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
                 }
             }
 
-            // Auto-redirect is turned off only on success; if the post throws, the redirect
-            // setting stays on.
+            // Auto-redirect is turned off here on success; if anything throws, the caller turns it
+            // off.
             SetAllowAutoRedirect(false);
         }
 
