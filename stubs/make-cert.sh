@@ -15,4 +15,7 @@ for port in "$@"; do
   cp "$tmp/cert.cer" "$dir/$port.cer"
   cp "$tmp/key.pvk" "$dir/$port.pvk"
 done
+# cert-sync drops a trusted certificate of the same subject hash (an older one for localhost) and
+# may drop the new one with it: remove the old one first.
+rm -f "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -hash -noout -in "$tmp/cert.pem")".*
 cert-sync --quiet --user "$tmp/cert.pem"
