@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -72,6 +73,11 @@ namespace Example
                 return 1;
             }
             catch (ArgumentNullException ex)
+            {
+                Console.WriteLine($"Error: {ex.Message}");
+                return 1;
+            }
+            catch (HttpRequestException ex)
             {
                 Console.WriteLine($"Error: {ex.Message}");
                 return 1;
