@@ -103,7 +103,7 @@ namespace Stubs
                 {
                     if (!this.basic)
                     {
-                        Redirect(request, response, LoginFormPath);
+                        Redirect(response, LoginFormPath);
                     }
                     else if (this.IsUser(BasicCredentials(request)))
                     {
@@ -143,7 +143,7 @@ namespace Stubs
                         this.sessions.TryRemove(sessionId, out _);
                     }
 
-                    Redirect(request, response, LoggedOutPath);
+                    Redirect(response, LoggedOutPath);
                 }
                 else if (path == LoggedOutPath)
                 {
@@ -151,7 +151,7 @@ namespace Stubs
                 }
                 else if (!signedIn)
                 {
-                    Redirect(request, response, LoginPath);
+                    Redirect(response, LoginPath);
                 }
                 else if (path == AuthPath)
                 {
@@ -235,10 +235,13 @@ namespace Stubs
             }
         }
 
-        private static void Redirect(HttpListenerRequest request, HttpListenerResponse response, string path)
+        /// <summary>
+        /// The Location is relative, as a server may send it.
+        /// </summary>
+        private static void Redirect(HttpListenerResponse response, string path)
         {
             response.StatusCode = 302;
-            response.AddHeader("Location", new Uri(request.Url, path).AbsoluteUri);
+            response.AddHeader("Location", path);
         }
 
         private static void Write(HttpListenerResponse response, string text)

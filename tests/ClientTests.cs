@@ -188,6 +188,9 @@ namespace Sap.Plc.Common.Utilities.Tests
             var aborting = provider.CreateClient(new Browser(abort: true));
             var error = await Assert.ThrowsAsync<HttpCommunicationException>(aborting.AuthenticateAsync);
             Assert.Equal(CommunicationStatusCode.UnauthorizedError, error.StatusCode);
+            var logout = aborting.LogoutAsync();
+            Assert.Same(logout, await Task.WhenAny(logout, Task.Delay(10000)));
+            await Assert.ThrowsAsync<HttpCommunicationException>(() => logout);
         }
 
         /// <summary>

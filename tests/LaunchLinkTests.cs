@@ -21,6 +21,8 @@ namespace Sap.Plc.Common.Utilities.Tests
             Assert.Equal(new[] { "7", "8" }, definition.GetParameterValues(QueryParameterName.Id));
             Assert.Equal(new[] { "x" }, definition.GetParameterValues(QueryParameterName.None));
             Assert.Equal(link, definition.ToStringOriginalUri());
+            Assert.True(this.parser.TryParse("plc://localhost:8443/openVersion?id=1,2&pid=3&a(=4", out var single));
+            Assert.Equal(new[] { "1,2" }, single.GetParameterValues(QueryParameterName.Id));
         }
 
         [Fact]
@@ -45,6 +47,7 @@ namespace Sap.Plc.Common.Utilities.Tests
             Assert.False(this.parser.TryParse("plc://localhost:9999/openVersion", out _));
             Assert.False(this.parser.TryParse("plc://localhost/openVersion", out _));
             Assert.False(this.parser.TryParse("plc://local host:8443/", out _));
+            Assert.False(this.parser.TryParse("plc://localhost:8443/openVersion?id=", out _));
         }
 
         [Fact]

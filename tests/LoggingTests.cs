@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Sap.Plc.Common.Utilities.FileAccess;
 using Sap.Plc.Common.Utilities.Logger;
 using Xunit;
@@ -61,6 +62,22 @@ namespace Sap.Plc.Common.Utilities.Tests
             Assert.Contains(lines, l => l.Contains("inner " + marker));
             var history = Array.FindLastIndex(lines, l => l.EndsWith("LOGGING LAST 500 INFO LOG MESSAGES AS WARNINGS:"));
             Assert.Contains(lines.Skip(history), l => l.Contains("WARN") && l.EndsWith(marker));
+        }
+
+        [Fact]
+        public void ANewFileUnderAnInterProcessLockIsLeftUnlocked()
+        {
+            var file = Path.Combine(DirectoryConstants.TempPath, Guid.NewGuid() + ".log");
+            var appender = new HeaderFileAppender { File = file, Layout = new log4net.Layout.PatternLayout("%message%newline"), LockingModel = new log4net.Appender.FileAppender.InterProcessLock() };
+            var open = new Thread(appender.ActivateOptions);
+            open.Start();
+            open.Join();
+
+            appender.DoAppend(new log4net.Core.LoggingEvent(new log4net.Core.LoggingEventData { Message = "from another thread", Level = log4net.Core.Level.Info }));
+
+            appender.Close();
+            Assert.Contains("from another thread", ReadLog(file));
+            File.Delete(file);
         }
 
         [Fact]

@@ -63,6 +63,7 @@ namespace Sap.Plc.Common.Utilities.Tests
             File.Delete(temp);
 
             Assert.True(FileUtilities.GetAvailableDiskSpace(Path.GetPathRoot(temp)) > 0);
+            Assert.Equal(0, FileUtilities.GetAvailableDiskSpace("no such root"));
         }
 
         [Fact]

@@ -8,7 +8,9 @@ namespace Sap.Plc.Common.Utilities.Extensions
         {
             if (!string.IsNullOrEmpty(toEncode))
             {
-                toEncode = HttpUtility.UrlPathEncode(toEncode)
+                toEncode = HttpUtility.UrlPathEncode(toEncode.Replace("%", "%25").Replace("?", "%3f"))
+                    .Replace("&", "%26")
+                    .Replace("+", "%2b")
                     .Replace("#", "%23")
                     .Replace("/", "%2f")
                     .Replace(":", "%3a")

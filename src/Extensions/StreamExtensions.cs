@@ -29,7 +29,7 @@ namespace Sap.Plc.Common.Utilities.Extensions
                 throw new ArgumentException("Has to be writable", nameof(destination));
             }
 
-            if (bufferSize < 0)
+            if (bufferSize <= 0)
             {
                 throw new ArgumentOutOfRangeException(nameof(bufferSize));
             }

@@ -14,7 +14,7 @@ namespace Sap.Plc.Common.Utilities.FileAccess
         {
             return DriveInfo.GetDrives().Where(d => d.IsReady)
                 .Where(drive => drive.RootDirectory.Name == driveLetterRoot)
-                .FirstOrDefault().TotalFreeSpace;
+                .FirstOrDefault()?.TotalFreeSpace ?? 0;
         }
 
         public static bool CreateDirectory(string path)

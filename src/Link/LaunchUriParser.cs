@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Web;
 
 using Sap.Plc.Common.Utilities.Extensions;
@@ -58,7 +57,17 @@ namespace Sap.Plc.Common.Utilities.Link
             }
 
             var action = GetAction(parsedUri);
-            var encryptedParameter = GetParameter(parsedUri);
+            List<QueryParameter> encryptedParameter;
+            try
+            {
+                encryptedParameter = GetParameter(parsedUri);
+            }
+            catch (ArgumentException ex)
+            {
+                Log.Error("The link has a parameter without a value.", ex);
+                return false;
+            }
+
             definition = new LaunchUriDefinition(endpoint, action, encryptedParameter, parsedUri?.AbsoluteUri);
             return true;
         }
@@ -128,14 +137,7 @@ namespace Sap.Plc.Common.Utilities.Link
 
             string value = parameterCollection[parameterName];
 
-            var parameterCount = 0;
-            try
-            {
-                parameterCount = Regex.Matches(query, parameterName + "=", RegexOptions.None, TimeSpan.FromSeconds(30)).Count;
-            }
-            catch (RegexMatchTimeoutException)
-            {
-            }
+            var parameterCount = parameterCollection.GetValues(parameterName).Length;
 
             if (parameterCount > 1)
             {

@@ -20,7 +20,9 @@ namespace Sap.Plc.Common.Utilities.Logger
             {
                 // AcquireLock returns the stream; length zero means an empty new file, so the file
                 // header is written only once per file, while the log header follows every open.
-                if (this.LockingModel.AcquireLock().Length == 0)
+                var isNewFile = this.LockingModel.AcquireLock().Length == 0;
+                this.LockingModel.ReleaseLock();
+                if (isNewFile)
                 {
                     this.WriteFileHeader();
                 }

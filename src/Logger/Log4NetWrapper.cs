@@ -24,10 +24,9 @@ namespace Sap.Plc.Common.Utilities.Logger
             new ConcurrentQueue<LogHistoryEntry>();
 
         /// <summary>
-        /// This lock is per instance, so it does not serialize trimming across wrappers sharing the
-        /// static queue.
+        /// Static like the queue, so trimming and adding are serialized across all wrappers.
         /// </summary>
-        private readonly object lockObject = new object();
+        private static readonly object lockObject = new object();
 
         public Log4NetWrapper(Type type)
         {
@@ -134,11 +133,9 @@ namespace Sap.Plc.Common.Utilities.Logger
                     InfoHistory.TryDequeue(out var _);
                 }
 
-                // ToString is called on the message, so a null message throws here after it was
-                // already logged.
-                entry = new LogHistoryEntry(message.ToString());
+                entry = new LogHistoryEntry(message?.ToString());
+                InfoHistory.Enqueue(entry);
             }
-            InfoHistory.Enqueue(entry);
         }
 
         private class LogHistoryEntry

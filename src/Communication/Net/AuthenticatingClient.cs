@@ -116,9 +116,9 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
                 {
                     var statusCode = response.StatusCode;
 
-                    // A 302 on logout is followed by hand, and the final status decides whether
-                    // logout is logged as successful.
-                    if (statusCode == HttpStatusCode.Found)
+                    // A 302 with a Location on logout is followed by hand, and the final status
+                    // decides whether logout is logged as successful.
+                    if (statusCode == HttpStatusCode.Found && response.Headers.Location != null)
                     {
                         statusCode = await FollowRedirect(response).ConfigureAwait(false);
                     }
@@ -393,15 +393,15 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
         }
 
         /// <summary>
-        /// Follows 302 chains recursively with the client's own cookies; there is no depth limit,
-        /// so a redirect loop never ends.
+        /// Follows 302 chains recursively with the client's own cookies, resolving a relative
+        /// Location against the request; there is no depth limit, so a redirect loop never ends.
         /// </summary>
         private async Task<HttpStatusCode> FollowRedirect(HttpResponseMessage response)
         {
-            using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, response.Headers.Location.AbsoluteUri))
+            using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, new Uri(response.RequestMessage.RequestUri, response.Headers.Location)))
             using (var responseMessage = await SendAsync(requestMessage, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
             {
-                if (HttpStatusCode.Found == responseMessage.StatusCode)
+                if (HttpStatusCode.Found == responseMessage.StatusCode && responseMessage.Headers.Location != null)
                 {
                     return await FollowRedirect(responseMessage);
                 }

@@ -157,11 +157,12 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
 
             //Simulate GUI-less display of a WinForms or WPF
             var signal = new TaskCompletionSource<IEnumerable<Cookie>>();
+            AuthBrowser browser = null;
 
             // Since this is a view-related window (instance of dialog) and thus UI-related,
             // it has to be called in the context of the UI dispatcher thread in order to avoid cross thread access.
             Application.Current.Dispatcher.Invoke(() => {
-                var browser = new AuthBrowser(signal);
+                browser = new AuthBrowser(signal, credentials);
                 // Show followed by Hide creates the window handle the embedded browser needs while
                 // keeping the window unseen.
                 browser.Show();
@@ -170,8 +171,14 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
             });
 
             var uri = Client.BaseAddress;
-            // This waits until the browser reaches the login URL again; nothing here sets a
-            // timeout.
+            // This waits until the browser reaches the login URL again, at most for the client's
+            // timeout; then the hidden window is closed and the next sign-in is tried.
+            if (await Task.WhenAny(signal.Task, Task.Delay(Client.Timeout)).ConfigureAwait(false) != signal.Task)
+            {
+                Application.Current.Dispatcher.Invoke(browser.Close);
+                throw new TimeoutException("The browser did not reach the login URL again.");
+            }
+
             var auth = await signal.Task;
             SetCookies(uri, auth);
         }
@@ -245,11 +252,14 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
 
         private readonly WebView2 browser;
         private readonly TaskCompletionSource<IEnumerable<Cookie>> signal;
+        private readonly Credential credentials;
         private Uri targetUrl;
+        private bool loginFormFilled;
 
-        public AuthBrowser(TaskCompletionSource<IEnumerable<Cookie>> signal)
+        public AuthBrowser(TaskCompletionSource<IEnumerable<Cookie>> signal, Credential credentials)
         {
             this.signal = signal;
+            this.credentials = credentials;
 
             Log.Debug("Create hidden authentication window to authenticate automatically.");
 
@@ -280,12 +290,22 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
         }
 
         /// <summary>
-        /// async void: failures during initialization are not seen by the caller and never complete
-        /// the signal.
+        /// async void: a failure during initialization completes the signal with it and closes the
+        /// window.
         /// </summary>
         public async void Navigate(Uri location)
         {
-            await WebView2Helper.InitializeWebViewAsync(browser);
+            try
+            {
+                await WebView2Helper.InitializeWebViewAsync(browser);
+            }
+            catch (Exception ex)
+            {
+                signal.TrySetException(ex);
+                Close();
+                return;
+            }
+
             browser.CoreWebView2.ClientCertificateRequested += CoreWebView2_ClientCertificateRequested;
 
             Log.Debug($"Received request to navigate to '{location}'.");
@@ -307,16 +327,17 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
                 Log.Debug("Reached the final destination, closing the authentication window.");
                 Close();
             }
-            // Just navigated to a web form publishing page.
-            else if(e.NavigationId == 3)
+            // Just navigated to a web form publishing page; the form is filled in once.
+            else if(!loginFormFilled && await browser.CoreWebView2.ExecuteScriptAsync("window.document.getElementsByName('j_username').length") != "0")
             {
+                loginFormFilled = true;
                 await TryFillLoginForm();
             }
         }
 
         private async Task TryFillLoginForm()
         {
-            Credential creds = AutomaticAuthenticatingClient.GetCredentials();
+            Credential creds = credentials;
             Log.Debug("Entering credentials automatically.");
             // Credentials are JavaScript-string encoded so quotes in them cannot break the
             // injected script.

@@ -50,11 +50,13 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
         }
 
         /// <summary>
-        /// Logout here goes through the proxy's browser and does not clear this client's session.
+        /// Logout here goes through the proxy's browser and does not clear this client's session;
+        /// an aborted navigation fails the logout.
         /// </summary>
         public override Task LogoutAsync()
         {
             var signal = new TaskCompletionSource<IEnumerable<Cookie>>();
+            proxy.Aborted += (sender, args) => signal.TrySetException(new HttpCommunicationException(CommunicationStatusCode.GeneralCommunicationError));
             var uri = GetLogoutUri().AbsoluteUri;
             proxy.Navigated += (s, e) => signal.TrySetResult(e);
             proxy.Navigate(uri);
