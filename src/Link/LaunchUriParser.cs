@@ -109,7 +109,7 @@ namespace Sap.Plc.Common.Utilities.Link
 
             foreach (var parameterKey in parameterCollection.AllKeys)
             {
-                parameterList.AddRange(GetNameValuePair(parameterCollection, fullQuery, parameterKey));
+                parameterList.AddRange(GetNameValuePair(parameterCollection, parameterKey));
             }
 
             return parameterList;
@@ -130,7 +130,7 @@ namespace Sap.Plc.Common.Utilities.Link
             return paramName;
         }
 
-        private static IEnumerable<QueryParameter> GetNameValuePair(NameValueCollection parameterCollection, string query, string parameterName)
+        private static IEnumerable<QueryParameter> GetNameValuePair(NameValueCollection parameterCollection, string parameterName)
         {
             var paramName = GetParamName(parameterName);
             var parameterList = new List<QueryParameter>();

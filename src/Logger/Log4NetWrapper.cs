@@ -124,7 +124,6 @@ namespace Sap.Plc.Common.Utilities.Logger
         /// <param name="message"> Logged message that will be added to history. </param>
         private void AddInfoToHistory(object message)
         {
-            LogHistoryEntry entry;
             lock (lockObject)
             {
                 // remove items until they are enough space for the new entry
@@ -133,8 +132,7 @@ namespace Sap.Plc.Common.Utilities.Logger
                     InfoHistory.TryDequeue(out var _);
                 }
 
-                entry = new LogHistoryEntry(message?.ToString());
-                InfoHistory.Enqueue(entry);
+                InfoHistory.Enqueue(new LogHistoryEntry(message?.ToString()));
             }
         }
 
