@@ -57,10 +57,10 @@ namespace Sap.Plc.Common.Utilities.Link
             }
 
             var action = GetAction(parsedUri);
-            List<QueryParameter> encryptedParameter;
+            List<QueryParameter> parameters;
             try
             {
-                encryptedParameter = GetParameter(parsedUri);
+                parameters = GetParameter(parsedUri);
             }
             catch (ArgumentException ex)
             {
@@ -68,7 +68,7 @@ namespace Sap.Plc.Common.Utilities.Link
                 return false;
             }
 
-            definition = new LaunchUriDefinition(endpoint, action, encryptedParameter, parsedUri?.AbsoluteUri);
+            definition = new LaunchUriDefinition(endpoint, action, parameters, parsedUri?.AbsoluteUri);
             return true;
         }
 

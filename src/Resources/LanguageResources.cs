@@ -17,7 +17,7 @@ namespace Sap.Plc.Common.Utilities.Resources
         /// </summary>
         public static System.Collections.Generic.List<System.Globalization.CultureInfo> GetInstalledCultures<T>()
         {
-            var ResourcesFileName =
+            var resourcesFileName =
                 $"{Assembly.GetAssembly(typeof(T)).GetName().Name}.resources.dll";
             var directories =
                 Directory.GetDirectories(AppDomain.CurrentDomain.BaseDirectory, "*", SearchOption.AllDirectories);
@@ -26,7 +26,7 @@ namespace Sap.Plc.Common.Utilities.Resources
             try
             {
                 var langDirInfo = new DirectoryInfo(directory);
-                var fileInfo = langDirInfo.GetFiles(ResourcesFileName);
+                var fileInfo = langDirInfo.GetFiles(resourcesFileName);
                 if (fileInfo.Length == 0)
                 {
                     continue;

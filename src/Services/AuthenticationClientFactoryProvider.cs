@@ -28,12 +28,12 @@ namespace Sap.Plc.Common.Utilities.Services
         /// </summary>
         public IAuthenticatingClient CreateClient(IAuthenticationProxy browserProxy, SessionInfo session = null)
         {
-            var authenticatingClientFactory = this.CreateHttpClientFactory();
+            var authenticatingClientFactory = this.CreateAuthenticatingClientFactory();
 
             return authenticatingClientFactory.CreateBrowserClient(browserProxy, session);
         }
 
-        private AuthenticatingClientFactory CreateHttpClientFactory()
+        private AuthenticatingClientFactory CreateAuthenticatingClientFactory()
         {
             var httpEndpoint = new HttpEndpoint(this.endpoint.Address, this.endpoint.Port, null);
             return new AuthenticatingClientFactory(new HttpClientFactory(new HttpClientHandlerFactory(this.proxyCredential), httpEndpoint));
