@@ -52,13 +52,11 @@ namespace Sap.Plc.Common.Utilities.Settings
         /// </summary>
         internal T Load()
         {
-            var xml = string.Empty;
             try
             {
                 if (File.Exists(settingsPath))
                 {
-                    xml = File.ReadAllText(settingsPath);
-                    return this.serializer.Deserialize<T>(xml);
+                    return this.serializer.Deserialize<T>(File.ReadAllText(settingsPath));
                 }
             }
             catch (Exception e)

@@ -344,8 +344,7 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
                 return HandleHttpRequestException(httpException);
             }
 
-            var ex = new HttpCommunicationException(CommunicationStatusCode.GeneralUnexpectedError);
-            return ex;
+            return new HttpCommunicationException(CommunicationStatusCode.GeneralUnexpectedError);
         }
 
         protected HttpCommunicationException HandleInvalidHttpStatusCode(HttpStatusCode statusCode)

@@ -337,12 +337,11 @@ namespace Sap.Plc.Common.Utilities.Communication.Net
 
         private async Task TryFillLoginForm()
         {
-            Credential creds = credentials;
             Log.Debug("Entering credentials automatically.");
             // Credentials are JavaScript-string encoded so quotes in them cannot break the
             // injected script.
-            await browser.CoreWebView2?.ExecuteScriptAsync("window.document.getElementsByName('j_username')[0].setAttribute('value', '" + System.Web.HttpUtility.JavaScriptStringEncode(creds.UserName) + "')");
-            await browser.CoreWebView2?.ExecuteScriptAsync("window.document.getElementsByName('j_password')[0].setAttribute('value', '" + System.Web.HttpUtility.JavaScriptStringEncode(creds.Password.ToUnsecureUnicode()) + "')");
+            await browser.CoreWebView2?.ExecuteScriptAsync("window.document.getElementsByName('j_username')[0].setAttribute('value', '" + System.Web.HttpUtility.JavaScriptStringEncode(credentials.UserName) + "')");
+            await browser.CoreWebView2?.ExecuteScriptAsync("window.document.getElementsByName('j_password')[0].setAttribute('value', '" + System.Web.HttpUtility.JavaScriptStringEncode(credentials.Password.ToUnsecureUnicode()) + "')");
             Log.Debug("Simulate login button press.");
             await browser.CoreWebView2?.ExecuteScriptAsync("window.document.getElementById('logOnFormSubmit').click()");
         }
